@@ -23,7 +23,12 @@ namespace PodiumControl.Tests
 
 	public class LoggerFixture : IDisposable
 	{
-		public readonly string Public = Path.Combine(Path.GetTempPath(), "podium-" + Guid.NewGuid());
+		public readonly string Public = NewPublicFolder();
+
+		public static string NewPublicFolder()
+		{
+			return Path.Combine(Path.GetTempPath(), "podium-" + Guid.NewGuid());
+		}
 
 		public LoggerFixture()
 		{
@@ -111,7 +116,7 @@ namespace PodiumControl.Tests
 		[Fact]
 		public void Job4_LargeLogIsZippedAndEmptiedAtStart()
 		{
-			string Public = Path.Combine(Path.GetTempPath(), "podium-" + Guid.NewGuid());
+			string Public = LoggerFixture.NewPublicFolder();
 			string LogFile = Public + FILE.LOGFILE;
 			string WorkingDirectory = Environment.CurrentDirectory;
 			AppDomain Domain = AppDomain.CreateDomain("zip", null, AppDomain.CurrentDomain.SetupInformation);
