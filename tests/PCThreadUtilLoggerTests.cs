@@ -30,17 +30,23 @@ namespace PodiumControl.Tests
 			return Path.Combine(Path.GetTempPath(), "podium-" + Guid.NewGuid());
 		}
 
+		private static void DeleteLogLevel()
+		{
+			using (RegistryKey Key = Registry.CurrentUser.CreateSubKey(REGISTRY.SUBKEY.WELMENIA))
+				Key.DeleteValue(REGISTRY.LOGLEVELKEY, false);
+		}
+
 		public LoggerFixture()
 		{
 			Environment.SetEnvironmentVariable("PUBLIC", Public);
-			using (RegistryKey Key = Registry.CurrentUser.CreateSubKey(REGISTRY.SUBKEY.WELMENIA))
-				Key.DeleteValue(REGISTRY.LOGLEVELKEY, false);
+			DeleteLogLevel();
 			PCThreadUtilLogger.Instance.Start();
 		}
 
 		public void Dispose()
 		{
 			Directory.Delete(Public, true);
+			DeleteLogLevel();
 		}
 	}
 
