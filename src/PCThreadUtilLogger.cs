@@ -139,35 +139,41 @@ namespace PodiumControl
 				}
                 if (3 == i)         // log_file > 200MB => repace by zip file
                 {
-                    FileInfo FileStream = new FileInfo(m_LogFile);
-                    // The size limit is decimal: 200 * 1000 * 1000 = 200,000,000 bytes, about
-                    // 190.7 MiB, checked only when the five-minute timer fires.
-                    if (FileStream.Length >= (200 * 1000 * 1000))     // replace by zip file
+                    // A log that is gone or a zip that cannot be written leaves the log as it is
+                    // until the next check.
+                    try
                     {
-                        // create zip name
-                        string ZipFilename = Path.GetFileNameWithoutExtension(m_LogFile) + "_" + System.DateTime.Now.ToString();
-                        // DateTime.Now.ToString() follows the current culture, so ':', '/' and ' '
-                        // are swapped out to give a legal file name; other culture separators pass
-                        // through unchanged.
-                        ZipFilename = ZipFilename.Replace(':', '-');
-                        ZipFilename = ZipFilename.Replace('/', '-');
-                        ZipFilename = ZipFilename.Replace(' ', '_');
-                        // The zip goes to the process working directory, not beside the log file,
-                        // and Update mode adds to an archive of the same name if one exists.
-                        string ZipPathFilename = ".\\" + ZipFilename + ".zip";
-                        // create zip archive
-                        using (ZipArchive Archive = ZipFile.Open(ZipPathFilename, ZipArchiveMode.Update))
+                        FileInfo FileStream = new FileInfo(m_LogFile);
+                        // The size limit is decimal: 200 * 1000 * 1000 = 200,000,000 bytes, about
+                        // 190.7 MiB, checked only when the five-minute timer fires.
+                        if (FileStream.Length >= (200 * 1000 * 1000))     // replace by zip file
                         {
-                            {// insert the corresponding file
-                                Archive.CreateEntryFromFile(
-                                    m_LogFile,
-                                    Path.GetFileName(m_LogFile),
-                                    CompressionLevel.Optimal);
+                            // create zip name
+                            string ZipFilename = Path.GetFileNameWithoutExtension(m_LogFile) + "_" + System.DateTime.Now.ToString();
+                            // DateTime.Now.ToString() follows the current culture, so ':', '/' and ' '
+                            // are swapped out to give a legal file name; other culture separators pass
+                            // through unchanged.
+                            ZipFilename = ZipFilename.Replace(':', '-');
+                            ZipFilename = ZipFilename.Replace('/', '-');
+                            ZipFilename = ZipFilename.Replace(' ', '_');
+                            // The zip goes to the process working directory, not beside the log file,
+                            // and Update mode adds to an archive of the same name if one exists.
+                            string ZipPathFilename = ".\\" + ZipFilename + ".zip";
+                            // create zip archive
+                            using (ZipArchive Archive = ZipFile.Open(ZipPathFilename, ZipArchiveMode.Update))
+                            {
+                                {// insert the corresponding file
+                                    Archive.CreateEntryFromFile(
+                                        m_LogFile,
+                                        Path.GetFileName(m_LogFile),
+                                        CompressionLevel.Optimal);
+                                }
                             }
+                            // cleanup log file => empty
+                            File.WriteAllBytes(m_LogFile, new byte[0]);
                         }
-                        // cleanup log file => empty
-                        File.WriteAllBytes(m_LogFile, new byte[0]);
                     }
+                    catch { }
                 }
             }
         }

@@ -118,41 +118,65 @@ namespace PodiumControl.Tests
 			WaitForText(m_LogFile, " | ERROR | XML | tagged message");
 		}
 
-		// A second logger in its own application domain starts on a log of 200,000,000 bytes.
-		[Fact]
-		public void Job4_LargeLogIsZippedAndEmptiedAtStart()
+		// A second logger in its own application domain starts on a log of 200,000,000 bytes, with the
+		// working directory (where the zip goes) given from the log folder; Check gets the domain and
+		// the PUBLIC folder before the logger closes.
+		private static void StartOnLargeLog(string WorkingDirectory, Action<AppDomain, string> Check)
 		{
 			string Public = LoggerFixture.NewPublicFolder();
-			string LogFile = Public + FILE.LOGFILE;
-			string WorkingDirectory = Environment.CurrentDirectory;
+			string CurrentDirectory = Environment.CurrentDirectory;
 			AppDomain Domain = AppDomain.CreateDomain("zip", null, AppDomain.CurrentDomain.SetupInformation);
 			try
 			{
 				Directory.CreateDirectory(Public + FILE.FOLDER_LOGFILE);
-				using (FileStream Stream = new FileStream(LogFile, FileMode.Create))
+				using (FileStream Stream = new FileStream(Public + FILE.LOGFILE, FileMode.Create))
 					Stream.SetLength(200 * 1000 * 1000);
-				Environment.CurrentDirectory = Public + FILE.FOLDER_LOGFILE;
+				Environment.CurrentDirectory = Path.Combine(Public + FILE.FOLDER_LOGFILE, WorkingDirectory);
 				Environment.SetEnvironmentVariable("PUBLIC", Public);
 
 				Domain.DoCallBack(StartLogger);
+				Check(Domain, Public);
+				Domain.DoCallBack(CloseLogger);
+			}
+			finally
+			{
+				Environment.CurrentDirectory = CurrentDirectory;
+				AppDomain.Unload(Domain);
+				Directory.Delete(Public, true);
+			}
+		}
+
+		[Fact]
+		public void Job4_LargeLogIsZippedAndEmptiedAtStart()
+		{
+			StartOnLargeLog(".", (Domain, Public) =>
+			{
+				string LogFile = Public + FILE.LOGFILE;
 				for (int Try = 0; Try < 300 && new FileInfo(LogFile).Length >= 200 * 1000 * 1000; Try++)
 					Thread.Sleep(100);
-				Domain.DoCallBack(CloseLogger);
 
 				Assert.True(new FileInfo(LogFile).Length < 1000);
 				string ZipName = Directory.GetFiles(Public + FILE.FOLDER_LOGFILE, Path.GetFileNameWithoutExtension(LogFile) + "_*.zip").Single();
 				using (ZipArchive Archive = ZipFile.OpenRead(ZipName))
 				using (StreamReader Reader = new StreamReader(Archive.GetEntry(Path.GetFileName(LogFile)).Open()))
 					Assert.Contains(" " + FILE.APP_VERSION + " ", Reader.ReadToEnd());
-			}
-			finally
-			{
-				Environment.CurrentDirectory = WorkingDirectory;
-				AppDomain.Unload(Domain);
-				Directory.Delete(Public, true);
-			}
+			});
 		}
 
+		// /proc takes no new file, not even from root: the log stays whole and the logger goes on.
+		[Fact]
+		public void Job4_LargeLogIsKeptWhenTheZipCannotBeWritten()
+		{
+			StartOnLargeLog("/proc", (Domain, Public) =>
+			{
+				Thread.Sleep(1000);  // the size check at start comes first
+				Domain.DoCallBack(TraceAfterSizeCheck);
+				WaitForText(Public + FILE.LOGFILE, "| ERROR | after the size check");
+				Assert.True(new FileInfo(Public + FILE.LOGFILE).Length > 200 * 1000 * 1000);
+			});
+		}
+
+		private static void TraceAfterSizeCheck() { PCThreadUtilLogger.Instance.Trace(LOG_LEVEL.ERROR, "after the size check"); }
 		private static void StartLogger() { PCThreadUtilLogger.Instance.Start(); }
 		private static void CloseLogger() { PCThreadUtilLogger.Instance.Close(); }
 
