@@ -71,16 +71,16 @@ namespace PodiumControl
 		protected override void Run()
 		{
 			String DateString = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture);
-			String VersionString = PrivateBuildDateGet(Assembly.GetExecutingAssembly()).ToShortDateString();
+			String BuildDateString = PrivateBuildDateGet(Assembly.GetExecutingAssembly()).ToShortDateString();
 
-			String StartString = DateString + "\n" +
+			String LogString = DateString + "\n" +
                                  "                           +------------- FanaLAB START-------------+\n" +
-				                 "                           |        FanaLab " + FILE.APP_VERSION + " " + VersionString + "   |\n" +
+				                 "                           |        FanaLab " + FILE.APP_VERSION + " " + BuildDateString + "   |\n" +
 				                 "                           +----------------------------------------------+";
 			// The banner is written before the loop starts, so it comes before any queued message.
 			using (StreamWriter stream = new StreamWriter(m_LogFile, true))
 			{
-				try { stream.WriteLine(StartString); }
+				try { stream.WriteLine(LogString); }
 				catch { }
 			}
 
@@ -117,13 +117,13 @@ namespace PodiumControl
 						// Message stamps are UTC while the start banner uses local time.
 						DateString = DateTime.UtcNow.ToString("MM/dd/yyyy HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
-						StartString = DateString + " | " + PrivateLogLevelString(Log.Level) + Log.String;
+						LogString = DateString + " | " + PrivateLogLevelString(Log.Level) + Log.String;
 
 						try
 						{
 							using (StreamWriter stream = new StreamWriter(m_LogFile, true))
 							{
-								stream.WriteLine(StartString);
+								stream.WriteLine(LogString);
 							}
 						}
 						catch { }
@@ -143,10 +143,10 @@ namespace PodiumControl
                     // until the next check.
                     try
                     {
-                        FileInfo FileStream = new FileInfo(m_LogFile);
+                        FileInfo LogFileInfo = new FileInfo(m_LogFile);
                         // The size limit is decimal: 200 * 1000 * 1000 = 200,000,000 bytes, about
                         // 190.7 MiB, checked only when the five-minute timer fires.
-                        if (FileStream.Length >= (200 * 1000 * 1000))     // replace by zip file
+                        if (LogFileInfo.Length >= (200 * 1000 * 1000))     // replace by zip file
                         {
                             // create zip name
                             string ZipFilename = Path.GetFileNameWithoutExtension(m_LogFile) + "_" + System.DateTime.Now.ToString();
