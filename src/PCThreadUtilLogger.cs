@@ -25,7 +25,7 @@ namespace PodiumControl
 		private AutoResetEvent           m_EventLogLevelChange = new AutoResetEvent(false);
         private AutoResetEvent           m_EventLogFileClean = new AutoResetEvent(false);
 
-		private int                      m_LogLevel = 1;
+		private int                      m_LogLevel = LOG_LEVEL.ERROR;
 		private int                      m_LogLevelExposed;
 		public	int                      LogLevelExposed
 		{
@@ -211,8 +211,8 @@ namespace PodiumControl
 			{
 				// With no stored value the level defaults to 1 and that default is written so
 				// later reads find it.
-				PCUtilRegistry.CreateRegistryValueCurrentUser(REGISTRY.SUBKEY.WELMENIA, REGISTRY.LOGLEVELKEY, 1);
-				return (1);
+				PCUtilRegistry.CreateRegistryValueCurrentUser(REGISTRY.SUBKEY.WELMENIA, REGISTRY.LOGLEVELKEY, LOG_LEVEL.ERROR);
+				return (LOG_LEVEL.ERROR);
 			}
 
 			return (Value);
