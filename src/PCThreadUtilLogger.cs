@@ -2,7 +2,6 @@ using System.Reflection;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Globalization;
 using System.IO.Compression;
@@ -162,12 +161,11 @@ namespace PodiumControl
                             // create zip archive
                             using (ZipArchive Archive = ZipFile.Open(ZipPathFilename, ZipArchiveMode.Update))
                             {
-                                {// insert the corresponding file
-                                    Archive.CreateEntryFromFile(
-                                        m_LogFile,
-                                        Path.GetFileName(m_LogFile),
-                                        CompressionLevel.Optimal);
-                                }
+                                // insert the corresponding file
+                                Archive.CreateEntryFromFile(
+                                    m_LogFile,
+                                    Path.GetFileName(m_LogFile),
+                                    CompressionLevel.Optimal);
                             }
                             // cleanup log file => empty
                             File.WriteAllBytes(m_LogFile, new byte[0]);
@@ -265,8 +263,7 @@ namespace PodiumControl
 
         private void PrivateLogCleanerTime(object StateInfo)    // call this method every 5min => set event => check if log file > 200MB => create zip and cleanup log file
         {
-            AutoResetEvent Event = ((AutoResetEvent)StateInfo);
-            Event.Set();
+            ((AutoResetEvent)StateInfo).Set();
         }
 
         private System.DateTime PrivateBuildDateGet(Assembly PodiumAssembly)
@@ -284,7 +281,7 @@ namespace PodiumControl
 			var secondsSince1970 = BitConverter.ToInt32(buffer, offset + c_LinkerTimestampOffset);
 			var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-			return epoch.AddSeconds((double)secondsSince1970);
+			return epoch.AddSeconds(secondsSince1970);
 		}
 	}
 }
