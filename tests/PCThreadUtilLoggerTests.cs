@@ -12,12 +12,12 @@ using Xunit.Sdk;
 namespace PodiumControl.Tests
 {
 	// The logger is a process-wide singleton whose thread starts once: the fixture starts it, the tests
-	// run in the order of their names, and Close comes last.
-	public class ByName : ITestCaseOrderer
+	// run in the order they are written, and Close comes last.
+	public class InDeclarationOrder : ITestCaseOrderer
 	{
 		public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> TestCases) where T : ITestCase
 		{
-			return TestCases.OrderBy(TestCase => TestCase.TestMethod.Method.Name);
+			return TestCases.OrderBy(TestCase => TestCase.TestMethod.Method.ToRuntimeMethod().MetadataToken);
 		}
 	}
 
@@ -50,7 +50,7 @@ namespace PodiumControl.Tests
 		}
 	}
 
-	[TestCaseOrderer("PodiumControl.Tests.ByName", "Tests")]
+	[TestCaseOrderer("PodiumControl.Tests.InDeclarationOrder", "Tests")]
 	public class PCThreadUtilLoggerTests : IClassFixture<LoggerFixture>
 	{
 		private readonly string m_LogFile;
@@ -81,14 +81,14 @@ namespace PodiumControl.Tests
 		}
 
 		[Fact]
-		public void Job1_StartCreatesFolderWritesBannerAndDefaultLevel()
+		public void StartCreatesFolderWritesBannerAndDefaultLevel()
 		{
 			WaitForText(m_LogFile, " " + FILE.APP_VERSION + " ");
-			Assert.Equal(1, RegistryLogLevel());
+			Assert.Equal(LOG_LEVEL.ERROR, RegistryLogLevel());
 		}
 
 		[Fact]
-		public void Job2_TraceWritesOnlyLevelsInTheMask()
+		public void TraceWritesOnlyLevelsInTheMask()
 		{
 			PCThreadUtilLogger.Instance.Trace(LOG_LEVEL.INFO, "filtered message");
 			PCThreadUtilLogger.Instance.Trace(LOG_LEVEL.ERROR, "kept message");
@@ -99,7 +99,7 @@ namespace PodiumControl.Tests
 		}
 
 		[Fact]
-		public void Job3_LevelChangeIsSavedAndWidensTheMask()
+		public void LevelChangeIsSavedAndWidensTheMask()
 		{
 			int Level = LOG_LEVEL.ERROR | LOG_LEVEL.INFO | LOG_LEVEL.XML;
 			PCThreadUtilLogger.Instance.LogLevelExposed = Level;
@@ -112,7 +112,7 @@ namespace PodiumControl.Tests
 		}
 
 		[Fact]
-		public void Job3_TagsAreErrorThenTheFirstAreaOnly()
+		public void TagsAreErrorThenTheFirstAreaOnly()
 		{
 			PCThreadUtilLogger.Instance.Trace(LOG_LEVEL.ERROR | LOG_LEVEL.XML | LOG_LEVEL.INFO, "tagged message");
 			WaitForText(m_LogFile, " | ERROR | XML | tagged message");
@@ -147,7 +147,7 @@ namespace PodiumControl.Tests
 		}
 
 		[Fact]
-		public void Job4_LargeLogIsZippedAndEmptiedAtStart()
+		public void LargeLogIsZippedAndEmptiedAtStart()
 		{
 			StartOnLargeLog(".", (Domain, Public) =>
 			{
@@ -165,7 +165,7 @@ namespace PodiumControl.Tests
 
 		// /proc takes no new file, not even from root: the log stays whole and the logger goes on.
 		[Fact]
-		public void Job4_LargeLogIsKeptWhenTheZipCannotBeWritten()
+		public void LargeLogIsKeptWhenTheZipCannotBeWritten()
 		{
 			StartOnLargeLog("/proc", (Domain, Public) =>
 			{
@@ -181,7 +181,7 @@ namespace PodiumControl.Tests
 		private static void CloseLogger() { PCThreadUtilLogger.Instance.Close(); }
 
 		[Fact]
-		public void Job5_NothingIsWrittenAfterClose()
+		public void NothingIsWrittenAfterClose()
 		{
 			PCThreadUtilLogger.Instance.Close();
 			PCThreadUtilLogger.Instance.Trace(LOG_LEVEL.ERROR, "after close");
